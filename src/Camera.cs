@@ -625,7 +625,7 @@ namespace GARTARO.CameraSdk
             return intValue;
         }
 
-        private static ValueRect ConvertFrom(CsC_ValueRect c_rect)
+        internal static ValueRect ConvertFrom(CsC_ValueRect c_rect)
         {
             return new ValueRect { Pos = ConvertFrom(c_rect.pos), Size = ConvertFrom(c_rect.size) };
         }
@@ -664,7 +664,7 @@ namespace GARTARO.CameraSdk
         /// A null rect leaves the native rect as constructed, while the helpers below write zeros
         /// for null.
         /// </summary>
-        private static void ConvertFromTo(ValueRect rect, CsC_ValueRect c_rect)
+        internal static void ConvertFromTo(ValueRect rect, CsC_ValueRect c_rect)
         {
             if (rect != null)
             {
