@@ -571,13 +571,14 @@ namespace GARTARO.CameraSdk
         }
 
         /// <summary>
-        /// Reverse of SetProperty's switch. Undefined is read as a string, and only String and
-        /// Undefined fill PresentationString, so mString and mPresentationString must then be
-        /// non-null. Unknown type codes throw.
+        /// Reverse of SetProperty's switch. Every type fills PresentationString, and Undefined is
+        /// read as a string, so mPresentationString, and then mString, must be non-null. Unknown
+        /// type codes throw.
         /// </summary>
         private static PropertyValue ConvertFrom(CsC_PropertyValue c_propertyValue)
         {
             PropertyValue intValue = new PropertyValue((PropertyType)c_propertyValue.mType);
+            intValue.PresentationString = c_propertyValue.mPresentationString.Cs_GetString();
             switch (((PropertyType)c_propertyValue.mType))
             {
                 case PropertyType.Bool:
@@ -617,7 +618,6 @@ namespace GARTARO.CameraSdk
                 case PropertyType.Undefined:
                 case PropertyType.String:
                     intValue.StringValue = c_propertyValue.mString.Cs_GetString();
-                    intValue.PresentationString = c_propertyValue.mPresentationString.Cs_GetString();
                     break;
                 default:
                     throw new SdkException(ErrorCode.kErrorPropertyUnknownType);
