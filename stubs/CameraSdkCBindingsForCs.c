@@ -797,7 +797,7 @@ static void fillCurrentValue(CsC_PropertyValue* value, CameraState* camera, int 
     fillValue(value, &gProperties[index], state->intValue, state->doubleValue, &state->rect, state->text, factory);
 }
 
-static void resetProperties(CameraState* camera)
+static void setDefaults(CameraState* camera)
 {
     for (int i = 0; i < PROPERTY_COUNT; i++)
     {
@@ -819,7 +819,7 @@ __attribute__((constructor)) static void initializeCameras(void)
 {
     for (int i = 0; i < CAMERA_COUNT; i++)
     {
-        resetProperties(&gCameras[i]);
+        setDefaults(&gCameras[i]);
     }
 }
 
