@@ -14,10 +14,11 @@ namespace GARTARO.CameraSdk
     {
         /// <summary>
         /// Maps each native camera id to the one wrapper created for it, so a notification that
-        /// carries only an id resolves back to the same Camera object. Every access locks the
+        /// carries only an id resolves back to the same Camera object. The references are weak, so
+        /// a Camera that the caller drops is still finalised and closed. Every access locks the
         /// dictionary itself.
         /// </summary>
-        static Dictionary<int, Camera> activeCameras = new Dictionary<int, Camera>();
+        static Dictionary<int, WeakReference<Camera>> activeCameras = new Dictionary<int, WeakReference<Camera>>();
 
         internal int mCameraId;
 
@@ -32,19 +33,21 @@ namespace GARTARO.CameraSdk
             {
                 if (!activeCameras.ContainsKey(cam.mCameraId))
                 {
-                    activeCameras.Add(cam.mCameraId, cam);
+                    activeCameras.Add(cam.mCameraId, new WeakReference<Camera>(cam));
                 }
             }
         }
 
         /// <summary>
-        /// Returns null for an id that is not registered, including one whose Camera was closed.
+        /// Returns null for an id that is not registered, including one whose Camera was closed or
+        /// collected.
         /// </summary>
         internal static Camera GetActiveCamera(int camId)
         {
             lock (activeCameras)
             {
-                return activeCameras.ContainsKey(camId) ? activeCameras[camId] : null;
+                Camera camera = null;
+                return activeCameras.ContainsKey(camId) && activeCameras[camId].TryGetTarget(out camera) ? camera : null;
             }
         }
 

@@ -280,9 +280,10 @@ namespace GARTARO.CameraSdk
         }
 
         /// <summary>
-        /// Deregistration is guarded by disposeMutex and runs at most once. If it throws, disposed
-        /// stays false and the exception propagates. From Dispose() that also skips
-        /// GC.SuppressFinalize, so the finaliser tries again.
+        /// Deregistration is guarded by disposeMutex and runs at most once. If it fails in
+        /// Dispose(), disposed stays false and the exception propagates, which also skips
+        /// GC.SuppressFinalize, so the finaliser tries again. The finaliser ignores a failure, as
+        /// an exception there would end the process.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -290,7 +291,11 @@ namespace GARTARO.CameraSdk
             {
                 if (!disposed)
                 {
-                    SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DeregisterListener(mId));
+                    int result = CInterface.Notifications.CsC_DeregisterListener(mId);
+                    if (disposing)
+                    {
+                        SdkException.ThrowOnNonSuccess(result);
+                    }
 
                     disposed = true;
                 }

@@ -223,8 +223,8 @@ namespace GARTARO.CameraSdk
                     return IntValue.ToString();
                 case PropertyType.Time:
                 case PropertyType.UInt64:
-                    // unsigned
-                    return ((ulong)IntValue).ToString();
+                    // unsigned; an unset value prints empty text, as for the other integer types
+                    return ((ulong?)IntValue).ToString();
                 case PropertyType.Enum:
                     // IntValue 3 with PresentationString "X" prints "[3] = X".
                     return $"[{IntValue}] = {PresentationString}";

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using GARTARO.CameraSdk;
 using Xunit;
@@ -24,6 +26,12 @@ namespace GARTARO.CameraSdk.Tests
                 events.Add(next.Value);
             }
             return events;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void DropListener()
+        {
+            new Listener().EnableCatchAllNotifications();
         }
 
         [Fact]
@@ -112,6 +120,22 @@ namespace GARTARO.CameraSdk.Tests
                 {
                 }
                 Assert.Empty(Drain(listener));
+            }
+        }
+
+        [Fact]
+        public void AListenerDroppedAfterTheSdkClosedIsFinalisedWithoutEndingTheProcess()
+        {
+            DropListener();
+            try
+            {
+                Sdk.Get.EnsureClosed();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            finally
+            {
+                Sdk.Get.EnsureOpen();
             }
         }
     }
