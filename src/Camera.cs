@@ -27,7 +27,7 @@ namespace GARTARO.CameraSdk
         /// <summary>
         /// If the id is already registered, the existing wrapper is kept and this one is not added.
         /// </summary>
-        private static void AddAsAvtive(Camera cam)
+        private static void AddAsActive(Camera cam)
         {
             lock (activeCameras)
             {
@@ -76,7 +76,7 @@ namespace GARTARO.CameraSdk
         private Camera(int cameraId)
         {
             this.mCameraId = cameraId;
-            AddAsAvtive(this);
+            AddAsActive(this);
         }
 
         /// <summary>
@@ -133,8 +133,8 @@ namespace GARTARO.CameraSdk
         {
             byte isOpen = 0;
             ThrowOnNonSuccess(CameraCs.CsC_IsCameraOpen(mCameraId, out isOpen));
-            // Only the value 1 counts as open; any other nonzero byte reads as closed.
-            return isOpen == 1;
+            // Only kTrue counts as open; any other nonzero byte reads as closed.
+            return isOpen == CFunctions.kTrue;
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace GARTARO.CameraSdk
             ThrowOnNonSuccess(CameraCs.CsC_GetConnectionType(mCameraId, out connection));
             // A value outside TetherConnection throws NotSupportedException here, while
             // GetAvailableCameras maps the same case to Undefined.
-            if (Enum.IsDefined(typeof(TetherConnection), (Int32)(TetherConnection)(connection)))
+            if (Enum.IsDefined(typeof(TetherConnection), connection))
             {
                 return (TetherConnection)connection;
             }
@@ -181,7 +181,7 @@ namespace GARTARO.CameraSdk
                 TetherConnection c = TetherConnection.Undefined;
                 // An unknown connection value is only logged to the console and reported as
                 // Undefined, so one such camera does not make the whole listing throw.
-                if (!Enum.IsDefined(typeof(TetherConnection), (Int32)(cam.mConnection)))
+                if (!Enum.IsDefined(typeof(TetherConnection), cam.mConnection))
                 {
                     Console.WriteLine(string.Format("{0}: Invalid connection: {1}", System.Reflection.MethodBase.GetCurrentMethod().Name, cam.mConnection));
                     c = TetherConnection.Undefined;
@@ -196,7 +196,7 @@ namespace GARTARO.CameraSdk
                 string serialNum = cam.mSerialNum != null ? cam.mSerialNum : "";
                 string ipV4 = cam.mIPv4 != null ? cam.mIPv4 : "";
 
-                bool isOpen = cam.mIsOpen == 1 ? true : false;
+                bool isOpen = cam.mIsOpen == CFunctions.kTrue;
 
                 CameraDescriptor cd = new CameraDescriptor(c, name, serialNum, isOpen, ipV4);
                 toReturnCameraList.Add(cd);
@@ -284,61 +284,61 @@ namespace GARTARO.CameraSdk
             using (var handleCleaner = new GcHandleCleaner("GetPropertySpec"))
             {
                 CsC_StringFactory stringFactory = new CsC_StringFactory(handleCleaner);
-                CsC_PropertySpecification intromap = new CsC_PropertySpecification(handleCleaner);
+                CsC_PropertySpecification c_propertySpec = new CsC_PropertySpecification(handleCleaner);
                 // We ignore the return code in this context. If the property is not supported the fields are returned empty/zero
-                var propRet = CameraCs.CsC_GetPropertySpec(mCameraId, propertyId, intromap, stringFactory);
+                CameraCs.CsC_GetPropertySpec(mCameraId, propertyId, c_propertySpec, stringFactory);
 
-                propertySpec.Id = intromap.mPropertyId;
+                propertySpec.Id = c_propertySpec.mPropertyId;
                 // The return code above is ignored, but ConvertFrom still throws
                 // kErrorPropertyUnknownType for a value type it does not handle, so this method
                 // can still throw.
-                propertySpec.Value = ConvertFrom(intromap.mValue);
-                propertySpec.Name = intromap.mName != null ? intromap.mName.Cs_GetString() : "";
-                propertySpec.GroupName = intromap.mGroup != null ? intromap.mGroup.Cs_GetString() : "";
+                propertySpec.Value = ConvertFrom(c_propertySpec.mValue);
+                propertySpec.Name = c_propertySpec.mName != null ? c_propertySpec.mName.Cs_GetString() : "";
+                propertySpec.GroupName = c_propertySpec.mGroup != null ? c_propertySpec.mGroup.Cs_GetString() : "";
                 // Convert.ToBoolean treats any nonzero value as true.
-                propertySpec.ReadOnly = Convert.ToBoolean(intromap.mReadOnly);
-                propertySpec.Enabled = Convert.ToBoolean(intromap.mEnabled);
+                propertySpec.ReadOnly = Convert.ToBoolean(c_propertySpec.mReadOnly);
+                propertySpec.Enabled = Convert.ToBoolean(c_propertySpec.mEnabled);
                 // The cast is unchecked, so a level with no PropertyUserLevel member passes
                 // through as its raw number.
-                propertySpec.UserLevel = (PropertyUserLevel)intromap.mUserLevel;
-                propertySpec.SelectOnly = Convert.ToBoolean(intromap.mSelectOnly);
-                propertySpec.DisplayAsHex = Convert.ToBoolean(intromap.mDisplayAsHex);
-                propertySpec.RefreshRequired = Convert.ToBoolean(intromap.mRefreshRequired);
-                propertySpec.UnitString = intromap.mUnitString != null ? intromap.mUnitString.Cs_GetString() : "";
-                propertySpec.Description = intromap.mDescription != null ? intromap.mDescription.Cs_GetString() : "";
-                propertySpec.DisplayIndex = intromap.mDisplayIndex;
-                propertySpec.Default = ConvertFrom(intromap.mDefault);
+                propertySpec.UserLevel = (PropertyUserLevel)c_propertySpec.mUserLevel;
+                propertySpec.SelectOnly = Convert.ToBoolean(c_propertySpec.mSelectOnly);
+                propertySpec.DisplayAsHex = Convert.ToBoolean(c_propertySpec.mDisplayAsHex);
+                propertySpec.RefreshRequired = Convert.ToBoolean(c_propertySpec.mRefreshRequired);
+                propertySpec.UnitString = c_propertySpec.mUnitString != null ? c_propertySpec.mUnitString.Cs_GetString() : "";
+                propertySpec.Description = c_propertySpec.mDescription != null ? c_propertySpec.mDescription.Cs_GetString() : "";
+                propertySpec.DisplayIndex = c_propertySpec.mDisplayIndex;
+                propertySpec.Default = ConvertFrom(c_propertySpec.mDefault);
                 // Add minmax
-                if (Convert.ToBoolean(intromap.mRange.mHas))
+                if (Convert.ToBoolean(c_propertySpec.mRange.mHas))
                 {
                     // Range is only created when mHas is nonzero. It is null otherwise, and
                     // Range.Has is always true when Range is present.
                     propertySpec.Range = new PropertyRange();
-                    propertySpec.Range.Has = Convert.ToBoolean(intromap.mRange.mHas);
-                    propertySpec.Range.Min = ConvertFrom(intromap.mRange.mMin);
-                    propertySpec.Range.Max = ConvertFrom(intromap.mRange.mMax);
+                    propertySpec.Range.Has = Convert.ToBoolean(c_propertySpec.mRange.mHas);
+                    propertySpec.Range.Min = ConvertFrom(c_propertySpec.mRange.mMin);
+                    propertySpec.Range.Max = ConvertFrom(c_propertySpec.mRange.mMax);
                 }
                 // Add valuemapper
-                IList<CsC_PropertyValue> valueList = intromap.Cs_GetValueList();
+                IList<CsC_PropertyValue> valueList = c_propertySpec.Cs_GetValueList();
                 // ValueMapper stays null when the native list is null or empty; it is never an
                 // empty array.
                 if (valueList != null && valueList.Count > 0)
                 {
                     propertySpec.ValueMapper = new PropertyValue[valueList.Count];
                     int index = 0;
-                    foreach (CsC_PropertyValue intValue in valueList)
+                    foreach (CsC_PropertyValue c_value in valueList)
                     {
-                        propertySpec.ValueMapper[index++] = ConvertFrom(intValue);
+                        propertySpec.ValueMapper[index++] = ConvertFrom(c_value);
                     }
                 }
                 // Translate default enum value to text, if value mapping is available.
                 if (propertySpec.Default.Type == PropertyType.Enum && valueList != null)
                 {
-                    foreach (CsC_PropertyValue intValue in valueList)
+                    foreach (CsC_PropertyValue c_value in valueList)
                     {
-                        if (propertySpec.Default.IntValue == intValue.mInt)
+                        if (propertySpec.Default.IntValue == c_value.mInt)
                         {
-                            propertySpec.Default = ConvertFrom(intValue);
+                            propertySpec.Default = ConvertFrom(c_value);
                             break;
                         }
                     }
@@ -355,10 +355,10 @@ namespace GARTARO.CameraSdk
         {
             // The native string built below must stay alive until CsC_SetPropertyValue returns, so
             // the call sits inside this using block.
-            using (GcHandleCleaner gcHandleCleaner = new GcHandleCleaner("GetProperty"))
+            using (GcHandleCleaner gcHandleCleaner = new GcHandleCleaner("SetProperty"))
             {
-                CsC_PropertyValue intValue = new CsC_PropertyValue();
-                intValue.mType = (int)value.Type;
+                CsC_PropertyValue c_propertyValue = new CsC_PropertyValue();
+                c_propertyValue.mType = (int)value.Type;
 
                 switch (value.Type)
                 {
@@ -371,43 +371,43 @@ namespace GARTARO.CameraSdk
                     case PropertyType.Time:
                         // A null IntValue is sent as 0, and a null FloatValue below is sent as
                         // 0.0.
-                        intValue.mInt = (Int64)(value.IntValue ?? 0);
+                        c_propertyValue.mInt = value.IntValue ?? 0;
                         break;
                     case PropertyType.Float64:
-                        intValue.mDouble = (double)(value.FloatValue ?? 0);
+                        c_propertyValue.mDouble = value.FloatValue ?? 0;
                         break;
                     case PropertyType.String:
                         // A null StringValue is sent as an empty string.
-                        intValue.mString = new CsC_String(new StringBuilder(value.StringValue != null ? value.StringValue : ""), gcHandleCleaner);
+                        c_propertyValue.mString = new CsC_String(new StringBuilder(value.StringValue != null ? value.StringValue : ""), gcHandleCleaner);
                         break;
                     case PropertyType.Point:
-                        ConvertFromTo(value.PointValue, intValue.mPoint);
+                        ConvertFromTo(value.PointValue, c_propertyValue.mPoint);
                         break;
                     case PropertyType.Area:
-                        ConvertFromTo(value.AreaValue, intValue.mArea);
+                        ConvertFromTo(value.AreaValue, c_propertyValue.mArea);
                         break;
                     case PropertyType.AreaFloat:
-                        ConvertFromTo(value.AreaFloatValue, intValue.mAreaFloat);
+                        ConvertFromTo(value.AreaFloatValue, c_propertyValue.mAreaFloat);
                         break;
                     case PropertyType.Rect:
-                        ConvertFromTo(value.RectValue, intValue.mRect);
+                        ConvertFromTo(value.RectValue, c_propertyValue.mRect);
                         break;
                     case PropertyType.ColorRGBFloat:
                     case PropertyType.ColorARGBFloat:
-                        ConvertFromTo(value.ColorValue, intValue.mColor);
+                        ConvertFromTo(value.ColorValue, c_propertyValue.mColor);
                         break;
                     case PropertyType.Range:
-                        ConvertFromTo(value.RangeValue, intValue.mRange);
+                        ConvertFromTo(value.RangeValue, c_propertyValue.mRange);
                         break;
                     case PropertyType.RangeFloat:
-                        ConvertFromTo(value.RangeFloatValue, intValue.mRangeFloat);
+                        ConvertFromTo(value.RangeFloatValue, c_propertyValue.mRangeFloat);
                         break;
                     default:
                         // Undefined and any unlisted type throw before the native call, although
                         // ConvertFrom accepts Undefined when reading.
                         throw new SdkException(ErrorCode.kErrorPropertyUnknownType);
                 }
-                ThrowOnNonSuccess(CameraCs.CsC_SetPropertyValue(mCameraId, propertyId, intValue));
+                ThrowOnNonSuccess(CameraCs.CsC_SetPropertyValue(mCameraId, propertyId, c_propertyValue));
             }
         }
 
@@ -420,11 +420,11 @@ namespace GARTARO.CameraSdk
             using (GcHandleCleaner gcHandleCleaner = new GcHandleCleaner("GetProperty"))
             {
                 CsC_StringFactory stringFactory = new CsC_StringFactory(gcHandleCleaner);
-                CsC_PropertyValue intValue = new CsC_PropertyValue();
+                CsC_PropertyValue c_propertyValue = new CsC_PropertyValue();
                 // The string factory lets the native side create strings. ConvertFrom reads them
                 // before the cleaner is disposed, so the return must stay inside the using block.
-                ThrowOnNonSuccess(CameraCs.CsC_GetPropertyValue(mCameraId, propertyId, intValue, stringFactory));
-                return ConvertFrom(intValue);
+                ThrowOnNonSuccess(CameraCs.CsC_GetPropertyValue(mCameraId, propertyId, c_propertyValue, stringFactory));
+                return ConvertFrom(c_propertyValue);
             }
         }
 
@@ -443,7 +443,7 @@ namespace GARTARO.CameraSdk
         /// <exception cref="SdkException">The call traps SDK exceptions. Use printSdkException() if you need to inspect the error code.</exception>
         public void EnableImageReceiving(bool enable)
         {
-            ThrowOnNonSuccess(CameraCs.CsC_EnableImageReceiving(mCameraId, enable ? (Byte)1 : (Byte)0));
+            ThrowOnNonSuccess(CameraCs.CsC_EnableImageReceiving(mCameraId, enable ? CFunctions.kTrue : CFunctions.kFalse));
         }
 
         /// <summary>
@@ -476,16 +476,16 @@ namespace GARTARO.CameraSdk
                 IntPtr imageData;
                 UInt32 size;
                 UInt32 cleanUpId;
-                UInt32 bitDepth;
+                UInt32 imageId;
 
                 // Empty buffer that the native call writes the image file path into.
                 CsC_String iiqFilePath = new CsC_String(new StringBuilder(""), gcHandleCleaner);
 
-                int results = CameraCs.CsC_WaitForImage(mCameraId, out imageData, out size, out cleanUpId, out bitDepth, iiqFilePath, timeoutMs);
+                int results = CameraCs.CsC_WaitForImage(mCameraId, out imageData, out size, out cleanUpId, out imageId, iiqFilePath, timeoutMs);
 
-                // A result of -60 returns null instead of throwing. Every other nonzero result
+                // A receiver timeout returns null instead of throwing. Every other nonzero result
                 // throws through ThrowOnNonSuccess, and the out values are only used after that.
-                if (results == -60)
+                if (results == (int)ErrorCode.kErrorImageReceiverTimeout)
                 {
                     return null;
                 }
@@ -505,7 +505,7 @@ namespace GARTARO.CameraSdk
         /// <exception cref="SdkException">The call traps SDK exceptions. Use printSdkException() if you need to inspect the error code.</exception>
         public void SetLiveViewEnable(bool enable)
         {
-            ThrowOnNonSuccess(CameraCs.CsC_SetLiveViewEnable(mCameraId, Convert.ToByte((enable ? 1 : 0))));
+            ThrowOnNonSuccess(CameraCs.CsC_SetLiveViewEnable(mCameraId, enable ? CFunctions.kTrue : CFunctions.kFalse));
         }
 
         /// <summary>
@@ -528,7 +528,7 @@ namespace GARTARO.CameraSdk
                 out cleanUpId,
                 timeoutMs);
 
-            if (results == -60)
+            if (results == (int)ErrorCode.kErrorImageReceiverTimeout)
             {
                 // No warning to user. Live view is supposed to not get images.
                 return null;
@@ -580,8 +580,8 @@ namespace GARTARO.CameraSdk
         /// </summary>
         private static PropertyValue ConvertFrom(CsC_PropertyValue c_propertyValue)
         {
-            PropertyValue intValue = new PropertyValue((PropertyType)c_propertyValue.mType);
-            intValue.PresentationString = c_propertyValue.mPresentationString.Cs_GetString();
+            PropertyValue propertyValue = new PropertyValue((PropertyType)c_propertyValue.mType);
+            propertyValue.PresentationString = c_propertyValue.mPresentationString.Cs_GetString();
             switch (((PropertyType)c_propertyValue.mType))
             {
                 case PropertyType.Bool:
@@ -591,41 +591,41 @@ namespace GARTARO.CameraSdk
                 case PropertyType.UInt64:
                 case PropertyType.Enum:
                 case PropertyType.Time:
-                    intValue.IntValue = c_propertyValue.mInt;
+                    propertyValue.IntValue = c_propertyValue.mInt;
                     break;
                 case PropertyType.Float64:
-                    intValue.FloatValue = c_propertyValue.mDouble;
+                    propertyValue.FloatValue = c_propertyValue.mDouble;
                     break;
                 case PropertyType.Point:
-                    intValue.PointValue = ConvertFrom(c_propertyValue.mPoint);
+                    propertyValue.PointValue = ConvertFrom(c_propertyValue.mPoint);
                     break;
                 case PropertyType.Area:
-                    intValue.AreaValue = ConvertFrom(c_propertyValue.mArea);
+                    propertyValue.AreaValue = ConvertFrom(c_propertyValue.mArea);
                     break;
                 case PropertyType.AreaFloat:
-                    intValue.AreaFloatValue = ConvertFrom(c_propertyValue.mAreaFloat);
+                    propertyValue.AreaFloatValue = ConvertFrom(c_propertyValue.mAreaFloat);
                     break;
                 case PropertyType.Rect:
-                    intValue.RectValue = ConvertFrom(c_propertyValue.mRect);
+                    propertyValue.RectValue = ConvertFrom(c_propertyValue.mRect);
                     break;
                 case PropertyType.ColorRGBFloat:
                 case PropertyType.ColorARGBFloat:
-                    intValue.ColorValue = ConvertFrom(c_propertyValue.mColor);
+                    propertyValue.ColorValue = ConvertFrom(c_propertyValue.mColor);
                     break;
                 case PropertyType.Range:
-                    intValue.RangeValue = ConvertFrom(c_propertyValue.mRange);
+                    propertyValue.RangeValue = ConvertFrom(c_propertyValue.mRange);
                     break;
                 case PropertyType.RangeFloat:
-                    intValue.RangeFloatValue = ConvertFrom(c_propertyValue.mRangeFloat);
+                    propertyValue.RangeFloatValue = ConvertFrom(c_propertyValue.mRangeFloat);
                     break;
                 case PropertyType.Undefined:
                 case PropertyType.String:
-                    intValue.StringValue = c_propertyValue.mString.Cs_GetString();
+                    propertyValue.StringValue = c_propertyValue.mString.Cs_GetString();
                     break;
                 default:
                     throw new SdkException(ErrorCode.kErrorPropertyUnknownType);
             }
-            return intValue;
+            return propertyValue;
         }
 
         internal static ValueRect ConvertFrom(CsC_ValueRect c_rect)
@@ -687,10 +687,10 @@ namespace GARTARO.CameraSdk
 
         private static void ConvertFromTo(ValueColorFloat color, CsC_ValueColorFloat c_color)
         {
-            c_color.alpha = color != null ? (Double)color.Alpha : (Double)0;
-            c_color.red = color != null ? (Double)color.Red : (Double)0;
-            c_color.green = color != null ? (Double)color.Green : (Double)0;
-            c_color.blue = color != null ? (Double)color.Blue : (Double)0;
+            c_color.alpha = color != null ? color.Alpha : 0;
+            c_color.red = color != null ? color.Red : 0;
+            c_color.green = color != null ? color.Green : 0;
+            c_color.blue = color != null ? color.Blue : 0;
         }
 
         private static void ConvertFromTo(ValueArea area, CsC_ValueArea c_area)
@@ -707,14 +707,14 @@ namespace GARTARO.CameraSdk
 
         private static void ConvertFromTo(ValueRange range, CsC_ValueRange c_range)
         {
-            c_range.min = range != null ? (Int64)range.Min : 0;
-            c_range.max = range != null ? (Int64)range.Max : 0;
+            c_range.min = range != null ? range.Min : 0;
+            c_range.max = range != null ? range.Max : 0;
         }
 
         private static void ConvertFromTo(ValueRangeFloat range, CsC_ValueRangeFloat c_range)
         {
-            c_range.min = range != null ? (Double)range.Min : 0;
-            c_range.max = range != null ? (Double)range.Max : 0;
+            c_range.min = range != null ? range.Min : 0;
+            c_range.max = range != null ? range.Max : 0;
         }
 
         public override string ToString()
