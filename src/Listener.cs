@@ -48,7 +48,7 @@ namespace GARTARO.CameraSdk
             // Dereferences camera, so it must not be null. isSpecificationChange selects
             // SpecificationChange instead of Property, and the camera event id is zeroed, exactly
             // as in the matching DisableNotification overload.
-            CInterface.Notifications.CsC_NotificationEvent intType = new CInterface.Notifications.CsC_NotificationEvent()
+            CInterface.Notifications.CsC_NotificationEvent c_notificationEvent = new CInterface.Notifications.CsC_NotificationEvent()
             {
                 mCameraId = camera.mCameraId,
                 mNotificationType = isSpecificationChange ? (UInt32)NotificationType.SpecificationChange : (UInt32)NotificationType.Property,
@@ -56,7 +56,7 @@ namespace GARTARO.CameraSdk
                 mCameraEventId = 0
             };
 
-            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_EnableNotification(mId, intType));
+            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_EnableNotification(mId, c_notificationEvent));
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace GARTARO.CameraSdk
         public void EnableNotification(Camera camera, CameraEventId cameraEventId)
         {
             // The property id is zeroed for camera events, and camera must not be null.
-            CInterface.Notifications.CsC_NotificationEvent intType = new CInterface.Notifications.CsC_NotificationEvent()
+            CInterface.Notifications.CsC_NotificationEvent c_notificationEvent = new CInterface.Notifications.CsC_NotificationEvent()
             {
                 mCameraId = camera.mCameraId,
                 mNotificationType = (UInt32)NotificationType.CameraEvent,
@@ -74,7 +74,7 @@ namespace GARTARO.CameraSdk
                 mCameraEventId = (UInt32)cameraEventId
             };
 
-            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_EnableNotification(mId, intType));
+            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_EnableNotification(mId, c_notificationEvent));
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace GARTARO.CameraSdk
         {
             // SDK host events are not tied to a camera. Camera id 0, property id UInt32.MaxValue
             // and camera event id 0 match DisableNotification(SdkEventId).
-            CInterface.Notifications.CsC_NotificationEvent intType = new CInterface.Notifications.CsC_NotificationEvent()
+            CInterface.Notifications.CsC_NotificationEvent c_notificationEvent = new CInterface.Notifications.CsC_NotificationEvent()
             {
                 mNotificationType = (UInt32)NotificationType.SdkEvent,
                 mSdkEventId = (UInt32)sdkEvent,
@@ -94,7 +94,7 @@ namespace GARTARO.CameraSdk
                 mCameraId = 0
             };
 
-            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_EnableNotification(mId, intType));
+            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_EnableNotification(mId, c_notificationEvent));
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace GARTARO.CameraSdk
         /// <exception cref="SdkException">The call traps SDK exceptions. Use printSdkException() if you need to inspect the error code.</exception>
         public void DisableNotification(Camera camera, UInt32 propertyId, bool isSpecificationChange = false)
         {
-            CInterface.Notifications.CsC_NotificationEvent intType = new CInterface.Notifications.CsC_NotificationEvent()
+            CInterface.Notifications.CsC_NotificationEvent c_notificationEvent = new CInterface.Notifications.CsC_NotificationEvent()
             {
                 mCameraId = camera.mCameraId,
                 mNotificationType = isSpecificationChange ? (UInt32)NotificationType.SpecificationChange : (UInt32)NotificationType.Property,
@@ -120,7 +120,7 @@ namespace GARTARO.CameraSdk
                 mCameraEventId = 0
             };
 
-            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DisableNotification(mId, intType));
+            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DisableNotification(mId, c_notificationEvent));
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace GARTARO.CameraSdk
         /// <exception cref="SdkException">The call traps SDK exceptions. Use printSdkException() if you need to inspect the error code.</exception>
         public void DisableNotification(Camera camera, CameraEventId cameraEventId)
         {
-            CInterface.Notifications.CsC_NotificationEvent intType = new CInterface.Notifications.CsC_NotificationEvent()
+            CInterface.Notifications.CsC_NotificationEvent c_notificationEvent = new CInterface.Notifications.CsC_NotificationEvent()
             {
                 mCameraId = camera.mCameraId,
                 mNotificationType = (UInt32)NotificationType.CameraEvent,
@@ -137,7 +137,7 @@ namespace GARTARO.CameraSdk
                 mCameraEventId = (UInt32)cameraEventId
             };
 
-            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DisableNotification(mId, intType));
+            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DisableNotification(mId, c_notificationEvent));
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace GARTARO.CameraSdk
         /// <exception cref="SdkException">The call traps SDK exceptions. Use printSdkException() if you need to inspect the error code.</exception>
         public void DisableNotification(SdkEventId sdkEvent)
         {
-            CInterface.Notifications.CsC_NotificationEvent intType = new CInterface.Notifications.CsC_NotificationEvent()
+            CInterface.Notifications.CsC_NotificationEvent c_notificationEvent = new CInterface.Notifications.CsC_NotificationEvent()
             {
                 mNotificationType = (UInt32)NotificationType.SdkEvent,
                 mSdkEventId = (UInt32)sdkEvent,
@@ -155,7 +155,7 @@ namespace GARTARO.CameraSdk
                 mCameraId = 0
             };
 
-            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DisableNotification(mId, intType));
+            SdkException.ThrowOnNonSuccess(CInterface.Notifications.CsC_DisableNotification(mId, c_notificationEvent));
         }
 
         /// <summary>
@@ -205,9 +205,9 @@ namespace GARTARO.CameraSdk
 
                 int results = CInterface.Notifications.CsC_WaitForNotification(mId, c_notificationEvent, timeoutMs, stringFactory);
 
-                // A result of -41 returns null instead of throwing; every other nonzero result
-                // throws below.
-                if (results == -41)
+                // A notification timeout returns null instead of throwing; every other nonzero
+                // result throws below.
+                if (results == (int)ErrorCode.kErrorNotificationTimeOut)
                 {
                     return null;
                 }
