@@ -172,7 +172,7 @@ namespace GARTARO.CameraSdk
 
             // The library is opened only when the native side reports it closed, so repeated calls
             // don't reopen it.
-            if (CFunctions.CsC_IsSdkOpen() == 0)
+            if (CFunctions.CsC_IsSdkOpen() == CFunctions.kFalse)
             {
                 SdkException.ThrowOnNonSuccess(CFunctions.CsC_OpenSdk());
             }
@@ -189,8 +189,8 @@ namespace GARTARO.CameraSdk
             // handler fields keep their values.
             try
             {
-                // Closing happens only when the native side reports exactly 1 (open).
-                if (CFunctions.CsC_IsSdkOpen() == 1)
+                // Closing happens only when the native side reports exactly kTrue (open).
+                if (CFunctions.CsC_IsSdkOpen() == CFunctions.kTrue)
                 {
                     SdkException.ThrowOnNonSuccess(CFunctions.CsC_CloseSdk());
                 }
@@ -321,8 +321,7 @@ namespace GARTARO.CameraSdk
             CFunctions.CsC_GetSdkVersion(sdkVersion);
             // Major, minor and build map to System.Version. Revision stays -1, so 2.5.117 becomes
             // Version(2, 5, 117).
-            var version = new Version((int)sdkVersion.major, (int)sdkVersion.minor, (int)sdkVersion.build);
-            return version;
+            return new Version((int)sdkVersion.major, (int)sdkVersion.minor, (int)sdkVersion.build);
         }
 
 
@@ -334,7 +333,7 @@ namespace GARTARO.CameraSdk
         /// <returns></returns>
         internal string GetLatestErrorMessage()
         {
-            using (GcHandleCleaner gcHandle = new GcHandleCleaner("GetProperty"))
+            using (GcHandleCleaner gcHandle = new GcHandleCleaner("GetLatestErrorMessage"))
             {
                 // The string is read inside the using block, before GcHandleCleaner releases its
                 // handles.
@@ -383,7 +382,7 @@ namespace GARTARO.CameraSdk
         /// <returns></returns>
         public string GetBuildCompiler()
         {
-            using (GcHandleCleaner gcHandle = new GcHandleCleaner("string sdk hash"))
+            using (GcHandleCleaner gcHandle = new GcHandleCleaner("string sdk compiler"))
             {
                 var str = new CsC_String(new StringBuilder(), gcHandle);
                 CFunctions.CsC_GetSdkBuildCompiler(str);
