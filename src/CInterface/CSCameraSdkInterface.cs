@@ -134,63 +134,63 @@ namespace GARTARO.CameraSdk.CInterface
             private delegate uint SizeFunc();
         }
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetAvailableCameras(CsC_CameraList cameraList);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_OpenUsbCamera(out int cameraId, string serialNumber, string password);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_OpenIpCamera(out int cameraId, string ipAddress, string password);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_CloseCamera(int cameraId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_IsCameraOpen(int cameraId, out byte isOpen);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetConnectionType(int cameraId, out int connectionType);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetAllPropertyIds(int cameraId, CsC_UIntList propertyList);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetPropertyValue(int cameraId, uint propertyId, [In, Out] CsC_PropertyValue propertyValue, CsC_StringFactory stringFactory);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_SetPropertyValue(int cameraId, uint propertyId, [In] CsC_PropertyValue propertyValue);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetPropertySpec(int cameraId, uint propertyId, [In,Out] CsC_PropertySpecification propertySpec, CsC_StringFactory stringFactory);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_TriggerCapture(int cameraId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_EnableImageReceiving(int cameraId, byte enable);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_SetHostStorageCapacity(int cameraId, uint capacityMB);
 
         /// <summary>
         /// On success tempImageData points to native memory identified by cleanUpId. That memory
         /// has to be handed back through CsC_ReleaseImageData once it has been copied.
         /// </summary>
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_WaitForImage(int cameraId, out IntPtr tempImageData, out uint imageSize, out uint cleanUpId, out uint imageId, CsC_String filename, uint timeoutMs);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_ReleaseImageData(uint id);
 
         /// <summary>
         /// Unblocks threads waiting in CsC_WaitForImage on this camera, for example so a wait can
         /// be cancelled before its timeout.
         /// </summary>
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_WakeUpWaitingImageThreads(int cameraId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_SetLiveViewEnable(int cameraId, byte enable);
 
         /// <summary>
@@ -198,25 +198,25 @@ namespace GARTARO.CameraSdk.CInterface
         /// CsC_ReleaseLiveViewData is called with cleanUpId. The live view id is 64 bit, while the
         /// image id is 32 bit.
         /// </summary>
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_WaitForLiveView(int cameraId, out IntPtr tempImageData, [In, Out] CsC_LiveViewImageMeta metaData, out ulong cleanUpId, uint timeoutMs);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_ReleaseLiveViewData(ulong id);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetLiveViewCrop(int cameraId, [In,Out] CsC_ValueRect cropRect);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_SetLiveViewCrop(int cameraId, CsC_ValueRect cropRect);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetLiveViewPreferredMaxDimension(int cameraId, out uint maxDim);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_SetLiveViewPreferredMaxDimension(int cameraId, uint maxDim);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_GetLiveViewFullImageSize(int cameraId, out uint width, out uint height);
     }
 
@@ -277,35 +277,35 @@ namespace GARTARO.CameraSdk.CInterface
 
 
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_RegisterListener(out uint listenerId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_DeregisterListener(uint listenerId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_EnableNotification(uint listenerId, [In] CsC_NotificationEvent eventParams);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_DisableNotification(uint listenerId, [In] CsC_NotificationEvent eventParams);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_DisableAllNotifications(uint listenerId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_EnableCatchAllNotifications(uint listenerId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_DisableCatchAllNotifications(uint listenerId);
 
         /// <summary>
         /// Releases a thread blocked in CsC_WaitForNotification for this listener, so the thread
         /// can stop without waiting for its timeout.
         /// </summary>
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_WakeUpWaitingThread(uint listenerId);
 
-        [DllImport("CameraSdkCBindingsForCs")]
+        [DllImport(CFunctions._BINDINGS_DLL_NAME)]
         public static extern int CsC_WaitForNotification(uint listenerId, [In, Out] CsC_NotificationEvent notificationEvent, uint timeoutMs, CsC_StringFactory factory);
     }
 }
