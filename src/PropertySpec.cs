@@ -106,9 +106,7 @@ namespace GARTARO.CameraSdk
             if (ValueMapper != null)
             {
                 desc.Append(string.Format(frmt, "No of Values:"));
-                // Inside this branch ValueMapper is non-null, so the count is always the array
-                // length.
-                desc.AppendLine((ValueMapper?.Length ?? 0).ToString());
+                desc.AppendLine(ValueMapper.Length.ToString());
 
                 desc.Append(string.Format(frmt, "Values:"));
                 bool isFirst = true;
